@@ -799,6 +799,11 @@ namespace E_Payments
                                 comprovanteProvaCliente = response2?.result?.receiptData?.receiptText?.Split(new[] { "\r\n", "\n" }, StringSplitOptions.None).Select(x => x.Trim()).ToArray() ?? new string[] { };
                                 break;
                             }
+                            // Its own payment ended without approval (e.g. declined): not approved.
+                            if (response2.status != "pending")
+                            {
+                                break;
+                            }
                         }
                         else
                         {

@@ -148,6 +148,16 @@ namespace E_Payments.Tests
         }
 
         [Fact]
+        public async Task PaymentRequestOfADeclinedPaymentReturnsFalseAndNoLines()
+        {
+            var request = connector.PaymentRequest(false, 0, "01");
+            Assert.Same(request, await Task.WhenAny(request, Task.Delay(5000)));
+            var (approved, lines) = await request;
+            Assert.False(approved);
+            Assert.Empty(lines);
+        }
+
+        [Fact]
         public async Task PaymentRequestWhileBusyGivesFalseAndTheMessage()
         {
             connector.PaymentSatispay(new GdoPayPaymentSatispayRequest { purchaseAmount = 4 });
