@@ -155,7 +155,7 @@ namespace GdoPayStub
                     availableQrCodes.Add(qrCode);
                     return State("Available");
                 case "pagopa/confirm":
-                    return State(availableQrCodes.Remove((string)data["qrCode"] ?? "") ? "Approved" : "Declined");
+                    return State(availableQrCodes.Remove((string)data["qrCode"]) ? "Approved" : "Declined");
                 default:
                     var amount = (float?)data[operation == "bpe" ? "amount" : "purchaseAmount"] ?? 0;
                     var result = State(amount > 0 ? "Approved" : "Declined");
