@@ -139,9 +139,8 @@ namespace GdoPayStub
                     return available;
                 case "bp/confirm":
                     var key = $"{data["operationId"]}|{data["transNumber"]}";
-                    if ((string)data["action"] == "confirm" && availableBp.TryGetValue(key, out var spent))
+                    if ((string)data["action"] == "confirm" && availableBp.Remove(key, out var spent))
                     {
-                        availableBp.Remove(key);
                         spentCodes.Add(spent);
                         return State("Approved");
                     }
