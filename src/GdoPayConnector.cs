@@ -1,15 +1,11 @@
 using Common.Helper;
 using Newtonsoft.Json;
-using Newtonsoft.Json.Linq;
 using PosManager;
 using System;
-using System.Collections.Concurrent;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net;
-using System.Net.Http;
-using System.Net.Http.Headers;
 using System.Text;
 using System.Threading.Tasks;
 
@@ -294,7 +290,6 @@ namespace E_Payments
                 // not sent; float fields are value types and are always sent, even as 0.
                 var settings = new JsonSerializerSettings { NullValueHandling = NullValueHandling.Ignore };
                 var json = JsonConvert.SerializeObject(data, settings);
-                var httpContent = new StringContent(json, Encoding.UTF8, "application/json");
                 // ContentLength must be the UTF-8 byte count, not the string length; "è" counts as
                 // two bytes.
                 byte[] byteArrayBody = Encoding.UTF8.GetBytes(json);
@@ -410,7 +405,6 @@ namespace E_Payments
 
                 var settings = new JsonSerializerSettings { NullValueHandling = NullValueHandling.Ignore };
                 var json = JsonConvert.SerializeObject(data, settings);
-                var httpContent = new StringContent(json, Encoding.UTF8, "application/json");
 
                 byte[] byteArrayBody = System.Text.Encoding.UTF8.GetBytes(json);
                 request.ContentLength = byteArrayBody.Length;
