@@ -406,7 +406,7 @@ namespace E_Payments
                 var settings = new JsonSerializerSettings { NullValueHandling = NullValueHandling.Ignore };
                 var json = JsonConvert.SerializeObject(data, settings);
 
-                byte[] byteArrayBody = System.Text.Encoding.UTF8.GetBytes(json);
+                byte[] byteArrayBody = Encoding.UTF8.GetBytes(json);
                 request.ContentLength = byteArrayBody.Length;
 
                 using (var requestStream = request.GetRequestStream())
@@ -416,7 +416,7 @@ namespace E_Payments
 
                 using (var response = (HttpWebResponse)request.GetResponse())
                 {
-                    if (response == null || response.StatusCode != System.Net.HttpStatusCode.OK)
+                    if (response == null || response.StatusCode != HttpStatusCode.OK)
                     {
                         throw new Exception($"Server returned status code: {response.StatusCode}");
                     }
@@ -472,7 +472,7 @@ namespace E_Payments
 
                 using (var response = (HttpWebResponse)request.GetResponse())
                 {
-                    if (response.StatusCode != System.Net.HttpStatusCode.OK)
+                    if (response.StatusCode != HttpStatusCode.OK)
                     {
                         throw new Exception($"Server returned status code: {response.StatusCode}");
                     }
