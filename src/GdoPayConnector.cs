@@ -312,8 +312,8 @@ namespace E_Payments
                         }
                         using (var reader = new StreamReader(responseStream))
                         {
-                            var response2 = await reader.ReadToEndAsync();
-                            return JsonConvert.DeserializeObject<TResponse>(response2);
+                            var responseString = await reader.ReadToEndAsync();
+                            return JsonConvert.DeserializeObject<TResponse>(responseString);
                         }
                     }
                 }
@@ -365,8 +365,8 @@ namespace E_Payments
                         }
                         using (var reader = new StreamReader(responseStream))
                         {
-                            var response2 = await reader.ReadToEndAsync();
-                            return JsonConvert.DeserializeObject<TResponse>(response2);
+                            var responseString = await reader.ReadToEndAsync();
+                            return JsonConvert.DeserializeObject<TResponse>(responseString);
                         }
                     }
                 }
@@ -385,8 +385,8 @@ namespace E_Payments
                     }
                     using (var reader = new StreamReader(responseStream))
                     {
-                        var response = await reader.ReadToEndAsync();
-                        return JsonConvert.DeserializeObject<TResponse>(response);
+                        var responseString = await reader.ReadToEndAsync();
+                        return JsonConvert.DeserializeObject<TResponse>(responseString);
                     }
                 }
             }
@@ -430,8 +430,8 @@ namespace E_Payments
 
                         using (var reader = new StreamReader(responseStream))
                         {
-                            var response2 = reader.ReadToEnd();
-                            return JsonConvert.DeserializeObject<TResponse>(response2);
+                            var responseString = reader.ReadToEnd();
+                            return JsonConvert.DeserializeObject<TResponse>(responseString);
                         }
                     }
                 }
@@ -486,8 +486,8 @@ namespace E_Payments
 
                         using (var reader = new StreamReader(responseStream))
                         {
-                            var response2 = reader.ReadToEnd();
-                            return JsonConvert.DeserializeObject<TResponse>(response2);
+                            var responseString = reader.ReadToEnd();
+                            return JsonConvert.DeserializeObject<TResponse>(responseString);
                         }
                     }
                 }
@@ -778,23 +778,23 @@ namespace E_Payments
                 do
                 {
                     await Task.Delay(400);
-                    var response2 = await PollingAsync(new GdoPayPollingRequest());
-                    if (response2 != null)
+                    var pollResponse = await PollingAsync(new GdoPayPollingRequest());
+                    if (pollResponse != null)
                     {
-                        if (response2.transactionId == transactionId)
+                        if (pollResponse.transactionId == transactionId)
                         {
                             //APPROVATA
-                            if (response2.status == "completed" && response2.result.state == "Approved")
+                            if (pollResponse.status == "completed" && pollResponse.result.state == "Approved")
                             {
                                 isApproved = true;
                                 // Receipt text is split on CRLF or LF and each line trimmed, so
                                 // "TOTALE\r\n  12,50 " gives ["TOTALE", "12,50"]; a missing
                                 // result, receipt or text gives an empty array.
-                                comprovanteProvaCliente = response2?.result?.receiptData?.receiptText?.Split(new[] { "\r\n", "\n" }, StringSplitOptions.None).Select(x => x.Trim()).ToArray() ?? new string[] { };
+                                comprovanteProvaCliente = pollResponse?.result?.receiptData?.receiptText?.Split(new[] { "\r\n", "\n" }, StringSplitOptions.None).Select(x => x.Trim()).ToArray() ?? new string[] { };
                                 break;
                             }
                             // Its own payment ended without approval (e.g. declined): not approved.
-                            if (response2.status != "pending")
+                            if (pollResponse.status != "pending")
                             {
                                 break;
                             }
@@ -804,7 +804,7 @@ namespace E_Payments
                             // Another transaction being current and no longer pending means this
                             // payment is no longer current, so the loop stops and reports not
                             // approved.
-                            if (response2.status != "pending")
+                            if (pollResponse.status != "pending")
                             {
                                 break;
                             }
